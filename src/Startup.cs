@@ -1,0 +1,13 @@
+namespace Companion;
+
+internal static class Startup
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        // Visual styles and text rendering defaults take effect only if set before any window is
+        // created, so this runs first.
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
