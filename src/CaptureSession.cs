@@ -65,7 +65,7 @@ namespace Companion
 			{
 				// An empty device list means every adapter is opened; otherwise only adapters
 				// whose names exactly match a listed name are opened.
-				if (p.Devices.Length != 0 && !System.MemoryExtensions.Contains<string>(p.Devices, device.Name))
+				if (p.Devices.Length != 0 && !p.Devices.Contains(device.Name))
 					continue;
 
 				try
@@ -124,7 +124,7 @@ namespace Companion
 		}
 
 		/// <summary>Счётчики захвата, разбора кадров и выгрузки.</summary>
-		public EngineStats GetStatistics()
+		public EngineStats GetStats()
 		{
 			// Before Start every counter reads zero, and Queued instead counts the spooled batches
 			// found through the saved Config.
@@ -155,7 +155,7 @@ namespace Companion
 		}
 
 		/// <summary>Будит повторную отправку отложенных пакетов.</summary>
-		public void Flush() => _buffer?.SignalSpool();
+		public void RequestSync() => _buffer?.SignalSpool();
 
 		/// <summary>Останавливает захват и закрывает выгрузку.</summary>
 		public async System.Threading.Tasks.Task StopAsync()

@@ -21,7 +21,7 @@ public sealed partial class ClientController
         return DefaultSite;
     }
 
-    private static void OpenUrl(string url)
+    internal static void OpenUrl(string url)
     {
         try
         {

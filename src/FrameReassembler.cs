@@ -245,7 +245,7 @@ namespace Companion
 			// also in the allow list.
 			if (q.HasValue && _config.BlockedOpcodeSet.Contains(q.Value))
 				return false;
-			System.Collections.Generic.IReadOnlySet<ushort> allow = _config.AllowedOpcodes;
+			System.Collections.Generic.ISet<ushort> allow = _config.AllowedOpcodes;
 			if (allow is null)
 				return true;
 			if (!q.HasValue)

@@ -5,5 +5,5 @@ namespace Companion;
 /// </summary>
 public interface IBufferSink
 {
-    void Write(TelemetryEvent telemetryEvent);
+    void Write(CapturedFrame telemetryEvent);
 }

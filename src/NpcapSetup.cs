@@ -61,7 +61,7 @@ public static class NpcapSetup
             MatchCollection m = Regex.Matches(page, @"npcap-(\d+\.\d+)\.exe");
             // Versions are compared as numbers, not text, so "1.100" ranks above "1.89"; duplicate
             // links on the page collapse into one entry.
-            var list = m.Select(v => v.Groups[1].Value).Distinct().Select(v => (v, Version.Parse(v))).OrderByDescending(v => v.Item2).ToList();
+            var list = m.Cast<Match>().Select(v => v.Groups[1].Value).Distinct().Select(v => (v, Version.Parse(v))).OrderByDescending(v => v.Item2).ToList();
             if (list.Count > 0) return list[0].Item1;
         }
         catch (Exception) { }
@@ -82,8 +82,8 @@ public static class NpcapSetup
             // A missing length header gives 0 and turns progress off; otherwise reports run 0–100,
             // e.g. 40960 of 81920 bytes reports 50.
             long length = response.Content.Headers.ContentLength ?? 0;
-            await using (Stream stream = await response.Content.ReadAsStreamAsync(ct))
-            await using (FileStream output = File.Create(path))
+            using (Stream stream = await response.Content.ReadAsStreamAsync(ct))
+            using (FileStream output = File.Create(path))
             {
                 byte[] buf = new byte[81920];
                 long done = 0L;

@@ -6,8 +6,8 @@ namespace Companion;
 
 public static partial class RevisionReader
 {
-    [System.Text.RegularExpressions.GeneratedRegex(@"Revision:\s*(\d+)")]
-    private static partial System.Text.RegularExpressions.Regex RevRegex();
+    private static readonly Regex RevPattern = new(@"Revision:\s*(\d+)");
+    private static System.Text.RegularExpressions.Regex RevRegex() => RevPattern;
 
     /// <summary>
     /// Returns the revision from the newest client log in the first existing folder that has one,

@@ -8,6 +8,6 @@ internal static class Startup
         // Visual styles and text rendering defaults take effect only if set before any window is
         // created, so this runs first.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+        // System DPI awareness comes from app.manifest: .NET Framework has no SetHighDpiMode.
     }
 }

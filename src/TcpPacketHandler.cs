@@ -72,8 +72,8 @@ public sealed class TcpPacketHandler
         ReadOnlySpan<byte> pl = tcp[dataOff..];
         if (pl.Length == 0) return;                             // пустой сегмент
         ServerPacketCount++;
-        var src = new System.Net.IPAddress(ip.Slice(12, 4));
-        var dst = new System.Net.IPAddress(ip.Slice(16, 4));
+        var src = new System.Net.IPAddress(ip.Slice(12, 4).ToArray());
+        var dst = new System.Net.IPAddress(ip.Slice(16, 4).ToArray());
         string flow = $"{src}:{sp}>{dst}:{dp}";
         // Capture time in milliseconds, e.g. 12 s and 345678 µs give 12345.
         long ms = (long)packet.Timeval.Seconds * 1000L + (long)packet.Timeval.MicroSeconds / 1000;

@@ -18,11 +18,11 @@ public static partial class WorldRegistry
     private static readonly ConcurrentDictionary<string, int> _known = new();
     private static long _lastScanTick;
 
-    [GeneratedRegex(@"connection requested to:\s*(\d+\.\d+\.\d+\.\d+):\d+")]
-    private static partial Regex ConnReq();
+    private static readonly Regex ConnReqPattern = new(@"connection requested to:\s*(\d+\.\d+\.\d+\.\d+):\d+");
+    private static Regex ConnReq() => ConnReqPattern;
 
-    [GeneratedRegex(@"Show current world Id\[(\d+)\]")]
-    private static partial Regex WorldId();
+    private static readonly Regex WorldIdPattern = new(@"Show current world Id\[(\d+)\]");
+    private static Regex WorldId() => WorldIdPattern;
 
     static string StorePath => Path.Combine(Privirex.Config.Dir, "worlds.json");
 
@@ -70,7 +70,7 @@ public static partial class WorldRegistry
     // Only recently written log files are read, continuing from where the last scan stopped.
     public static void ScanLogs()
     {
-        var now = Environment.TickCount64;
+        var now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
         // Calls within two seconds of the last scan return at once. This check runs outside the
         // lock, so two threads can both get past it.
         if (now - _lastScanTick < 2000)

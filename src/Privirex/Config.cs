@@ -26,7 +26,7 @@ public sealed class Config
 	/// Readers take the reference once and use that snapshot.
 	/// </summary>
 	private volatile IReadOnlyDictionary<int, string>? _worlds;
-	private volatile IReadOnlySet<ushort>? _allowed;
+	private volatile ISet<ushort>? _allowed;
 
 	// ---- the settings .zalnezo can override ----------
 	// .zalnezo is JSON; every key is optional and anything missing keeps its default.
@@ -88,7 +88,7 @@ public sealed class Config
 	/// Packet types zalnezo will forward.
 	/// </summary>
 	[JsonIgnore]
-	public IReadOnlySet<ushort>? AllowedOpcodes
+	public ISet<ushort>? AllowedOpcodes
 	{
 		get => _allowed;
 		set => _allowed = value;
