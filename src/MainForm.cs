@@ -58,6 +58,7 @@ public sealed class MainForm : Form
         updatePanel.Controls.AddRange([updateText, updateProgress, updateError,
             updateAccept = Command("Обновить", "update.accept"), updateLater = Command("Позже", "update.later")]);
         npcapPanel.Controls.AddRange([npcapText, npcapProgress, Command("Установить Npcap", "npcap.install"), Command("Скачать вручную", "open.npcap")]);
+        mutePanel.FlowDirection = FlowDirection.LeftToRight;
         foreach (int minutes in ClientController.MuteOptionsMinutes)
             mutePanel.Controls.Add(Command(minutes < 60 ? $"{minutes} мин" : minutes < 1440 ? $"{minutes / 60} ч" : "сутки", "notices.mute." + minutes));
         noticesPanel.Controls.AddRange([noticeNext, noticeMuted, unmute = Command("Включить объявления", "notices.unmute"),
@@ -132,7 +133,7 @@ public sealed class MainForm : Form
                 $"Отправлено: {(long)running["sentBytes"]!} байт, ошибок отправки: {(long)running["sendErrors"]!}, в очереди: {(int)running["queued"]!}",
                 $"Ревизия игры: {running["gameRevision"]?.ToString() ?? "—"}",
                 $"Сервер: {(string?)running["server"] ?? "—"}" + ((bool)running["unknownServer"]! ? " (мир не из списка)" : ""),
-                $"Персонажи: {(characters.Length > 0 ? string.Join(", ", characters) : "—")}");
+                $"Миры в игре: {(characters.Length > 0 ? string.Join(", ", characters) : "—")}");
         }
         runStart.Visible = view == "stopped";
         runStop.Visible = view == "running";
