@@ -31,7 +31,8 @@ public static class SyncTransport
             aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(token));
             aes.IV = data.AsSpan(0, 16).ToArray();
             using var decryptor = aes.CreateDecryptor();
-            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
+            // Strict UTF-8: a wrong key that happens to leave valid padding still fails here.
+            return new UTF8Encoding(false, true).GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
         }
         catch (Exception)
         {

@@ -219,7 +219,7 @@ namespace Companion
 			foreach (var server in servers.EnumerateArray())
 			{
 				if (server.ValueKind == JsonValueKind.Object
-					&& server.TryGetProperty("id", out var id) && id.TryGetInt32(out int n)
+					&& server.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.Number && id.TryGetInt32(out int n)
 					&& server.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String)
 					worlds[n] = name.GetString()!;
 			}

@@ -45,6 +45,9 @@ public sealed class ServerStandIn : IDisposable
     public string? UpdateFile { get; set; }
     public string UpdateNotes { get; set; } = "Исправления и улучшения.";
 
+    /// <summary>The version the feed announces; by default the file's own assembly version.</summary>
+    public string? UpdateVersion { get; set; }
+
     public string BaseUrl { get; }
 
     public ServerStandIn(int port, string syncFile, int pairSeconds = 300)
@@ -81,6 +84,7 @@ public sealed class ServerStandIn : IDisposable
             UpdateFile = Arg("--update", "") is { Length: > 0 } update ? Path.GetFullPath(update) : null,
         };
         server.UpdateNotes = Arg("--notes", server.UpdateNotes);
+        server.UpdateVersion = Arg("--update-version", "") is { Length: > 0 } version ? version : null;
         server.Start();
         Console.WriteLine($"server stand-in on {server.BaseUrl}");
         Thread.Sleep(Timeout.Infinite);
@@ -240,7 +244,7 @@ public sealed class ServerStandIn : IDisposable
         using var file = File.OpenRead(UpdateFile);
         return Json(new JsonObject
         {
-            ["version"] = AssemblyName.GetAssemblyName(UpdateFile).Version!.ToString(3),
+            ["version"] = UpdateVersion ?? AssemblyName.GetAssemblyName(UpdateFile).Version!.ToString(3),
             ["notes"] = UpdateNotes,
             ["url"] = BaseUrl + "/download/privirex.exe",
             ["sha256"] = Convert.ToHexString(sha.ComputeHash(file)).ToLowerInvariant(),
