@@ -5,7 +5,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${PORT:-8790}
-export MONO_IOMAP=all
 dotnet build stubs/game/Game.csproj -v q -nologo
 dotnet build stubs/server/Server.csproj -v q -nologo
 mkdir -p /etc/mono/registry/LocalMachine/software/npcap
