@@ -24,3 +24,5 @@ if [ -n "${DISPLAY:-}" ]; then
 else
   xvfb-run -a mono src/bin/Debug/net48/privirex.exe "$@"
 fi
+# An update restarts the program as a new process: the stand-ins stay while it runs.
+while pgrep -f src/bin/Debug/net48/privirex.exe > /dev/null; do sleep 1; done

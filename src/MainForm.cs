@@ -115,6 +115,8 @@ public sealed class MainForm : Form
         account.Text = name != null ? "Аккаунт: " + name : "";
         string? kind = (string?)state["error"]?["kind"];
         error.Text = kind == null ? "" : ErrorTexts.TryGetValue(kind, out var message) ? message : kind;
+        account.Visible = name != null;
+        error.Visible = kind != null;
 
         signinPanel.Visible = view == "signin";
         pairingPanel.Visible = view == "pairing";
@@ -145,6 +147,7 @@ public sealed class MainForm : Form
         updateProgress.Visible = progress != null;
         updateProgress.Value = progress ?? 0;
         updateError.Text = (string?)update?["error"] ?? "";
+        updateError.Visible = updateError.Text.Length > 0;
         updateAccept.Enabled = updateLater.Enabled = progress == null;
 
         JsonNode? npcap = state["npcap"];
@@ -161,7 +164,7 @@ public sealed class MainForm : Form
             ? $"Скоро: {next["name"]} в {DateTimeOffset.Parse((string)next["start"]!).ToLocalTime():HH:mm} (напомним за {next["lead"]} мин)"
             : "Ближайших событий нет.";
         noticeMuted.Text = mutedUntil != null ? $"Объявления молчат до {DateTimeOffset.Parse(mutedUntil).ToLocalTime():dd.MM HH:mm}" : "";
-        unmute.Visible = mutedUntil != null;
+        noticeMuted.Visible = unmute.Visible = mutedUntil != null;
     }
 
     private void OnNoticeDue(NoticeService.Notice notice, string eventsUrl)
