@@ -5,14 +5,11 @@ public class WindowTests
 {
     private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
-    private static void Pump(Func<bool> condition)
+    private static void Pump(Func<bool> condition) => StandIns.WaitFor(() =>
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); !condition(); Thread.Sleep(20))
-        {
-            Application.DoEvents();
-            if (DateTime.UtcNow > deadline) throw new TimeoutException();
-        }
-    }
+        Application.DoEvents();
+        return condition();
+    });
 
     [Fact]
     public void WindowShowsSignInAndItsButtonStartsPairing()

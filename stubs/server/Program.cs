@@ -260,7 +260,7 @@ public sealed class ServerStandIn : IDisposable
     public static Reply Encrypted(string token, JsonNode node)
     {
         using var aes = Aes.Create();
-        aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(token));
+        aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(token));
         aes.GenerateIV();
         byte[] plain = Encoding.UTF8.GetBytes(node.ToJsonString());
         using var encryptor = aes.CreateEncryptor();
