@@ -128,6 +128,12 @@ public sealed partial class ClientController : IAsyncDisposable
 
     private void OnUpdateProgress(int percent)
     {
+        // A report still queued when the download ended (failed: null, finished: 100) is dropped.
+        if (updateProgress is null or 100)
+        {
+            return;
+        }
+
         // With 99 as the cap, the bar shows 100 only when ApplyUpdateAsync sets it after the
         // download has finished.
         updateProgress = Math.Min(percent, 99); // 99, не 100: до переподмены процесса

@@ -12,11 +12,11 @@ public class AccountTests
         using var server = StandIns.Server(pairSeconds: 3);
         string settings = StandIns.Settings(server.BaseUrl, null);
         await using var app = new Driven(settings);
-        app.Controller.Start();
+        app.Start();
         app.Until(s => (string?)s["view"] == "signin");
         string Pair()
         {
-            app.Controller.HandleCommand("signin.start");
+            app.HandleCommand("signin.start");
             return (string)app.Until(s => s["pairing"]?["code"] != null)["pairing"]!["code"]!;
         }
 
@@ -27,7 +27,7 @@ public class AccountTests
         app.Until(s => (string?)s["error"]?["kind"] == "expired" && (string?)s["view"] == "signin");
 
         Pair();
-        app.Controller.HandleCommand("signin.cancel");
+        app.HandleCommand("signin.cancel");
         app.Until(s => (string?)s["view"] == "signin" && s["error"] == null);
 
         await StandIns.Answer(server, Pair(), approve: true, name: "Тестер");
@@ -43,7 +43,7 @@ public class AccountTests
         using var server = StandIns.Server();
         string settings = StandIns.Settings(server.BaseUrl, "revoked-token");
         await using var app = new Driven(settings);
-        app.Controller.Start();
+        app.Start();
         var state = app.Until(s => (string?)s["error"]?["kind"] == "revoked");
         Assert.Equal("signin", (string?)state["view"]);
         Assert.Null(Config.Load(settings).Token);
@@ -56,7 +56,7 @@ public class AccountTests
         string token = await StandIns.SignIn(server, "Тестер");
         GameStandIn.WriteLog(8121, 12);
         await using var app = new Driven(StandIns.Settings(server.BaseUrl, token));
-        app.Controller.Start();
+        app.Start();
         var state = app.Until(s => (string?)s["view"] == "running");
         Assert.Equal("Тестер", (string?)state["account"]!["name"]);
 
@@ -69,12 +69,12 @@ public class AccountTests
         Assert.DoesNotContain(records, r => (int?)r["o"] == GameStandIn.BlockedOpcode);
         Assert.All(server.Batches, b => Assert.Equal(8121, (int?)b.Envelope["rev"]));
 
-        app.Controller.HandleCommand("run.stop");
+        app.HandleCommand("run.stop");
         state = app.Until(s => (string?)s["view"] == "stopped");
         Assert.Null(state["running"]!["since"]);
         Assert.True((long?)state["running"]!["sentBytes"] > 0);
 
-        app.Controller.HandleCommand("signin.logout");
+        app.HandleCommand("signin.logout");
         app.Until(s => (string?)s["view"] == "signin" && s["account"] == null);
         using var me = new HttpRequestMessage(HttpMethod.Get, server.BaseUrl + "/me");
         me.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -21,23 +21,25 @@ public class ServiceTests
             Assert.False(Bootstrapper.IsNewer((await new Bootstrapper(StandIns.Http).CheckAsync(default))!));
             await using var app = new Driven(StandIns.Settings(server.BaseUrl, null));
             server.UpdateVersion = "9.0.0";
-            app.Controller.Start();
+            app.Start();
             app.Until(s => (string?)s["update"]?["version"] == "9.0.0");
-            app.Controller.HandleCommand("update.later");
+            app.HandleCommand("update.later");
             app.Until(s => s["update"] == null);
             // Start checks again, as the timer does every six hours.
-            app.Controller.Start();
+            app.Start();
             Thread.Sleep(1500);
             Assert.Null(app.State!["update"]);
 
             server.UpdateVersion = "9.1.0";
-            app.Controller.Start();
+            app.Start();
             app.Until(s => (string?)s["update"]?["version"] == "9.1.0");
             File.WriteAllBytes(file, Encoding.UTF8.GetBytes(new string('x', 200000)));
-            app.Controller.HandleCommand("update.accept");
+            app.HandleCommand("update.accept");
             var state = app.Until(s => s["update"]?["error"] != null);
             Assert.Equal("файл обновления повреждён — скачай новую версию с сайта", (string?)state["update"]!["error"]);
             Assert.Null(state["update"]!["progress"]);
+            // Download reports still queued when it failed do not bring the progress back.
+            Assert.Throws<TimeoutException>(() => app.Until(s => s["update"]!["progress"] != null, seconds: 1));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "privirex-9.1.0.exe")));
         }
         finally
@@ -60,19 +62,19 @@ public class ServiceTests
         await using var app = new Driven(StandIns.Settings(server.BaseUrl, await StandIns.SignIn(server)));
         var due = new List<(NoticeService.Notice Notice, string Url)>();
         app.Controller.NoticeDue += (notice, url) => due.Add((notice, url));
-        app.Controller.HandleCommand("notices.unmute");
+        app.HandleCommand("notices.unmute");
 
         var state = app.Until(s => s["notices"]!["next"] != null && due.Count > 0, tick: true);
         Assert.Equal(("Осада", server.BaseUrl + "/events"), (Assert.Single(due).Notice.Title, due[0].Url));
         Assert.Equal(("Рейд", 15), ((string?)state["notices"]!["next"]!["name"], (int?)state["notices"]!["next"]!["lead"]));
 
-        app.Controller.HandleCommand("notices.mute.60");
+        app.HandleCommand("notices.mute.60");
         var muted = DateTimeOffset.Parse((string)app.State!["notices"]!["mutedUntil"]!);
         Assert.InRange(muted - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(59), TimeSpan.FromMinutes(60));
-        app.Controller.HandleCommand("notices.mute.45");
+        app.HandleCommand("notices.mute.45");
         Assert.Equal(muted, DateTimeOffset.Parse((string)app.State!["notices"]!["mutedUntil"]!));
         Assert.Equal(muted, new NoticeService().MutedUntil);
-        app.Controller.HandleCommand("notices.unmute");
+        app.HandleCommand("notices.unmute");
         Assert.Null(app.State!["notices"]!["mutedUntil"]);
         Assert.Null(new NoticeService().MutedUntil);
     }
@@ -91,7 +93,7 @@ public class ServiceTests
         try
         {
             await using var app = new Driven(StandIns.Settings(server.BaseUrl, await StandIns.SignIn(server)));
-            app.Controller.Start();
+            app.Start();
             var state = app.Until(s => (string?)s["error"]?["kind"] == "npcap" && (string?)s["npcap"]?["status"] == "failed", 90);
             Assert.Equal("stopped", (string?)state["view"]);
         }

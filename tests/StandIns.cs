@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using Companion;
@@ -62,29 +64,62 @@ internal static class StandIns
     }
 }
 
-/// <summary>A controller and the last state it pushed, ticked as the window's timer ticks it.</summary>
-internal sealed class Driven : IAsyncDisposable
+/// <summary>
+/// A controller on a thread of its own, ticked as the window's timer ticks it. Its calls,
+/// continuations and progress reports run there one after another in the order they were queued,
+/// as on the window's message loop; State is the last state it pushed.
+/// </summary>
+internal sealed class Driven : SynchronizationContext, IAsyncDisposable
 {
-    public readonly ClientController Controller;
+    private readonly BlockingCollection<Action> queue = new();
+    public ClientController Controller = null!;
     public volatile JsonNode? State;
 
     public Driven(string settings)
     {
-        // The controller's continuations run on the pool, as nothing here pumps messages.
-        SynchronizationContext.SetSynchronizationContext(null);
-        Controller = new ClientController(settings);
+        new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (Action action in queue.GetConsumingEnumerable()) action();
+        }) { IsBackground = true }.Start();
+        Run(() => Controller = new ClientController(settings));
         Controller.StateChanged += json => State = JsonNode.Parse(json);
     }
+
+    public override void Post(SendOrPostCallback callback, object? state) => queue.Add(() => callback(state));
+
+    /// <summary>Runs on the controller's thread and waits for it.</summary>
+    public void Run(Action action)
+    {
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        queue.Add(() =>
+        {
+            try { action(); } catch (Exception e) { error = e; }
+            done.Set();
+        });
+        done.Wait();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    public void Start() => Run(Controller.Start);
+
+    public void HandleCommand(string command) => Run(() => Controller.HandleCommand(command));
 
     public JsonNode Until(Func<JsonNode, bool> condition, int seconds = 20, bool tick = false)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(100))
         {
-            if (tick) Controller.Tick();
+            if (tick) Run(Controller.Tick);
             if (State is JsonNode state && condition(state)) return state;
             if (DateTime.UtcNow > deadline) throw new TimeoutException("state: " + State?.ToJsonString());
         }
     }
 
-    public ValueTask DisposeAsync() => Controller.DisposeAsync();
+    public ValueTask DisposeAsync()
+    {
+        ValueTask disposing = default;
+        Run(() => disposing = Controller.DisposeAsync());
+        return disposing;
+    }
 }
