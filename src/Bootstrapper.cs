@@ -42,23 +42,7 @@ public sealed class Bootstrapper
     public async Task<string> DownloadAsync(UpdateInfo update, IProgress<int> progress, CancellationToken ct)
     {
         string path = Path.Combine(Path.GetTempPath(), "privirex-" + update.Version + ".exe");
-        using (var response = await http.GetAsync(update.Url, HttpCompletionOption.ResponseHeadersRead, ct))
-        {
-            response.EnsureSuccessStatusCode();
-            long length = response.Content.Headers.ContentLength ?? 0;
-            using Stream stream = await response.Content.ReadAsStreamAsync(ct);
-            using FileStream output = File.Create(path);
-            byte[] buf = new byte[81920];
-            long done = 0;
-            int read;
-            while ((read = await stream.ReadAsync(buf, ct)) > 0)
-            {
-                await output.WriteAsync(buf.AsMemory(0, read), ct);
-                done += read;
-                if (length > 0)
-                    progress.Report((int)(done * 100 / length));
-            }
-        }
+        await SyncTransport.DownloadToFileAsync(http, update.Url, path, progress, ct);
         string actual;
         using (FileStream file = File.OpenRead(path))
         using (var sha = SHA256.Create())

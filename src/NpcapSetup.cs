@@ -75,28 +75,7 @@ public static class NpcapSetup
         string version = await GetLatestVersionAsync(client, ct);
         string url = "https://npcap.com/dist/npcap-" + version + ".exe";
         string path = Path.Combine(Path.GetTempPath(), "npcap-" + version + ".exe");
-        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url))
-        using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct))
-        {
-            response.EnsureSuccessStatusCode();
-            // A missing length header gives 0 and turns progress off; otherwise reports run 0–100,
-            // e.g. 40960 of 81920 bytes reports 50.
-            long length = response.Content.Headers.ContentLength ?? 0;
-            using (Stream stream = await response.Content.ReadAsStreamAsync(ct))
-            using (FileStream output = File.Create(path))
-            {
-                byte[] buf = new byte[81920];
-                long done = 0L;
-                int read;
-                while ((read = await stream.ReadAsync(buf, ct)) > 0)
-                {
-                    await output.WriteAsync(buf.AsMemory(0, read), ct);
-                    done += read;
-                    if (length > 0)
-                        progress?.Report((int)(done * 100 / length));
-                }
-            }
-        }
+        await SyncTransport.DownloadToFileAsync(client, url, path, progress, ct);
         // Checked only after both streams are closed, so the whole file is verified; it is deleted
         // on failure so it cannot be launched later.
         if (!IsSignedByPublisher(path))

@@ -23,9 +23,7 @@ public static class GameStandIn
     {
         string Arg(string name, string fallback) => Array.IndexOf(args, name) is int i and >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
         using var sync = JsonDocument.Parse(File.ReadAllText(Arg("--sync", Path.Combine("stubs", "server", "sync.json"))));
-        var allow = sync.RootElement.GetProperty("allow").EnumerateArray()
-            .Select(o => o.ValueKind == JsonValueKind.Number ? o.GetUInt16() : Convert.ToUInt16(o.GetString(), o.GetString()!.StartsWith("0x") ? 16 : 10))
-            .Where(o => o != BlockedOpcode).ToArray();
+        var allow = TelemetryUploader.ParseOpcodeSet(sync.RootElement.GetProperty("allow"))!.Where(o => o != BlockedOpcode).ToArray();
         int world = int.Parse(Arg("--world", sync.RootElement.GetProperty("servers")[0].GetProperty("id").GetInt32().ToString()));
         string log = WriteLog(int.Parse(Arg("--revision", "8121")), world);
         Console.WriteLine($"game log {log}, world {world}");
