@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -99,11 +100,14 @@ public static class NpcapSetup
         installerFinished = true;
     }
 
-    // Сертификат подписи должен принадлежать издателю и строиться в доверенную цепочку
+    // Подпись должна сходиться с самим файлом (Authenticode), а сертификат подписи —
+    // принадлежать издателю и строиться в доверенную цепочку
     private static bool IsSignedByPublisher(string path)
     {
         try
         {
+            if (!IsSignatureValid(path))
+                return false;
             using X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             // Case-insensitive substring match against the whole subject string.
             if (!cert.Subject.Contains(Publisher, StringComparison.OrdinalIgnoreCase))
@@ -114,5 +118,52 @@ public static class NpcapSetup
             return chain.Build(cert);
         }
         catch (Exception) { return false; }
+    }
+
+    // Подпись над содержимым файла проверяет Windows: сертификат из файла сам по себе
+    // не значит, что файл не изменён после подписания
+    private static bool IsSignatureValid(string path)
+    {
+        var file = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        IntPtr filePtr = Marshal.AllocHGlobal(file.Size);
+        try
+        {
+            Marshal.StructureToPtr(file, filePtr, false);
+            // Без окон, без проверки отзыва — как и у цепочки ниже
+            var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = WtdUiNone, UnionChoice = WtdChoiceFile, File = filePtr, ProvFlags = WtdRevocationCheckNone };
+            return WinVerifyTrust(new IntPtr(-1), GenericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(filePtr);
+            Marshal.FreeHGlobal(filePtr);
+        }
+    }
+
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+    private const int WtdUiNone = 2, WtdChoiceFile = 1, WtdRevocationCheckNone = 0x10;
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr Handle, KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData, SipClientData;
+        public int UiChoice, RevocationChecks, UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData, UrlReference;
+        public int ProvFlags, UiContext;
+        public IntPtr SignatureSettings;
     }
 }

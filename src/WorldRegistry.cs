@@ -116,10 +116,9 @@ public static partial class WorldRegistry
             // The text left unfinished by the previous read is put in front, so a line split
             // across two scans is parsed as one line.
             var data = st.PartialLine + sr.ReadToEnd();
-            // The offset is set to the length seen at open. Bytes written during ReadToEnd are
-            // read now and again on the next scan, but the partial-line handling only sees the end
-            // of the buffer.
-            st.ReadOffset = fs.Length;
+            // The offset is set to where the read stopped, so bytes written after it are read on
+            // the next scan.
+            st.ReadOffset = fs.Position;
 
             var lines = data.Split('\n');
             // The last piece has no newline after it yet, so it is kept for the next scan. For
