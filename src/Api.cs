@@ -26,11 +26,11 @@ internal sealed class LogEnvelope
 internal sealed class CompactRecord
 {
     [JsonPropertyName("t")] public long Timestamp { get; init; }
-    [JsonPropertyName("s")] public int Slot { get; init; }
-    [JsonPropertyName("k")] public string Key { get; init; } = "";
-    [JsonPropertyName("o")] public ushort? Offset { get; init; }
-    [JsonPropertyName("n")] public int? Number { get; init; }
-    [JsonPropertyName("d")] public string Detail { get; init; } = "";
-    [JsonPropertyName("a")] public string? Actor { get; init; }
-    [JsonPropertyName("w")] public int? Weight { get; init; }
+    [JsonPropertyName("s")] public int StreamId { get; init; }
+    [JsonPropertyName("k")] public string Kind { get; init; } = "";
+    [JsonPropertyName("o")] public ushort? Opcode { get; init; }
+    [JsonPropertyName("n")] public int? Parameter { get; init; }
+    [JsonPropertyName("d")] public string Payload { get; init; } = "";
+    [JsonPropertyName("a")] public string? Host { get; init; }
+    [JsonPropertyName("w")] public int? WorldId { get; init; }
 }

@@ -17,16 +17,16 @@ namespace Companion
 	/// Сеанс захвата: открывает адаптеры и ведёт пакеты через сборку потоков
 	/// и разбор кадров к выгрузке.
 	/// </summary>
-	public sealed class CaptureSession : System.IAsyncDisposable
+	public sealed class CaptureSession : IAsyncDisposable
 	{
 		/// <summary>
 		/// The last stage of the chain, and the only stage that is released on stop or on a failed
 		/// start.
 		/// </summary>
-		private TelemetryUploader _buffer;
-		private FrameReassembler _handler;
-		private StreamReassembler _assembler;
-		private TcpPacketHandler _writer;
+		private TelemetryUploader _uploader;
+		private FrameReassembler _frameReassembler;
+		private StreamReassembler _streamReassembler;
+		private TcpPacketHandler _tcpHandler;
 
 		private readonly List<ILiveDevice> _devices = new List<ILiveDevice>();
 
@@ -42,30 +42,30 @@ namespace Companion
 		/// Стартует захват: сначала создает конвейер, затем открывает адаптеры.
 		/// Если адаптеры не выбраны, берутся все доступные.
 		/// </summary>
-		public void Start(Config p)
+		public void Start(Config config)
 		{
 			// A second Start while running returns with no change, so adapters are never opened
 			// twice.
 			if (Running) return;
 
-			Config = p;
+			Config = config;
 			ClientRev = RevisionReader.ReadRevision();
 
 			WorldRegistry.Load();
 			WorldRegistry.ScanLogs();
 
-			_buffer = new TelemetryUploader(p, ClientRev);
-			_handler = new FrameReassembler(p, _buffer);
-			_assembler = new StreamReassembler(_handler);
+			_uploader = new TelemetryUploader(config, ClientRev);
+			_frameReassembler = new FrameReassembler(config, _uploader);
+			_streamReassembler = new StreamReassembler(_frameReassembler);
 			// Built last because it wraps the other stages; the arrival handler reaches the whole
 			// chain through this field.
-			_writer = new TcpPacketHandler(p, _assembler);
+			_tcpHandler = new TcpPacketHandler(config, _streamReassembler);
 
 			foreach (var device in CaptureDeviceList.Instance)
 			{
 				// An empty device list means every adapter is opened; otherwise only adapters
 				// whose names exactly match a listed name are opened.
-				if (p.Devices.Length != 0 && !p.Devices.Contains(device.Name))
+				if (config.Devices.Length != 0 && !config.Devices.Contains(device.Name))
 					continue;
 
 				try
@@ -78,16 +78,16 @@ namespace Companion
 						ReadTimeout = 500,
 					});
 
-					device.Filter = p.Filter;
+					device.Filter = config.Filter;
 					// The handler is attached before StartCapture, so no early packet arrives
 					// without it.
-					device.OnPacketArrival += new PacketArrivalEventHandler(this.OnPacketArrival);
+					device.OnPacketArrival += OnPacketArrival;
 					device.StartCapture();
 					// Only adapters that started are added to the list, so StopAsync closes only
 					// these.
 					_devices.Add(device);
 				}
-				catch (System.Exception)
+				catch (Exception)
 				{
 					// Только этот адаптер выходит из списка, остальные продолжают работу;
 					// открытый адаптер закрывается, с ним снимается и обработчик
@@ -99,10 +99,10 @@ namespace Companion
 			{
 				// With no adapter open, the uploader built above is disposed before the throw, and
 				// Running stays false, so Start can be called again.
-				if (_buffer != null)
-					_buffer.DisposeAsync().AsTask().GetAwaiter().GetResult();
-				_buffer = null;
-				throw new System.InvalidOperationException(
+				if (_uploader != null)
+					_uploader.DisposeAsync().AsTask().GetAwaiter().GetResult();
+				_uploader = null;
+				throw new InvalidOperationException(
 					"Не удалось открыть ни одного адаптера. Установлен ли Npcap?");
 			}
 
@@ -110,18 +110,18 @@ namespace Companion
 		}
 
 		/// <summary>Каждый пришедший пакет сразу передаётся обработчику TCP.</summary>
-		private void OnPacketArrival(object p, PacketCapture q)
+		private void OnPacketArrival(object sender, PacketCapture e)
 		{
 			// The field is read once into a local, so the null check and the call use the same
 			// instance.
-			var writer = _writer;
-			if (writer == null) return;
+			var tcpHandler = _tcpHandler;
+			if (tcpHandler == null) return;
 
 			// Adapters raise arrivals on their own threads; the lock makes the single chain handle
 			// one packet at a time.
-			lock (writer)
+			lock (tcpHandler)
 			{
-				writer.HandlePacket(q.GetPacket());
+				tcpHandler.HandlePacket(e.GetPacket());
 			}
 		}
 
@@ -131,36 +131,36 @@ namespace Companion
 			// Before Start every counter reads zero, and Queued instead counts the spooled batches
 			// found through the saved Config.
 			return new EngineStats(
-				_writer?.PacketCount ?? 0,
-				_writer?.ServerPacketCount ?? 0,
-				_assembler?.StreamCount ?? 0,
-				_handler?.framesParsed ?? 0,
-				_handler?.framesEmitted ?? 0,
-				_handler?.framesFiltered ?? 0,
-				_buffer?.UploadedBatches ?? 0,
-				_buffer?.UploadedBytes ?? 0,
-				_buffer?.SpooledBatches ?? 0,
-				_buffer?.FailedUploads ?? 0,
-				_buffer?.Pending ?? 0,
+				_tcpHandler?.PacketCount ?? 0,
+				_tcpHandler?.ServerPacketCount ?? 0,
+				_streamReassembler?.StreamCount ?? 0,
+				_frameReassembler?.framesParsed ?? 0,
+				_frameReassembler?.framesEmitted ?? 0,
+				_frameReassembler?.framesFiltered ?? 0,
+				_uploader?.UploadedBatches ?? 0,
+				_uploader?.UploadedBytes ?? 0,
+				_uploader?.SpooledBatches ?? 0,
+				_uploader?.FailedUploads ?? 0,
+				_uploader?.Pending ?? 0,
 				ClientRev,
-				_buffer?.Queued ?? (Config != null ? TelemetryUploader.CountSpooled(Config) : 0),
-				_buffer?.ConsecutiveFailures ?? 0,
-				_buffer?.AuthRejected ?? false,
-				_buffer?.GetActiveWorldNames(),
+				_uploader?.Queued ?? (Config != null ? TelemetryUploader.CountSpooled(Config) : 0),
+				_uploader?.ConsecutiveFailures ?? 0,
+				_uploader?.AuthRejected ?? false,
+				_uploader?.GetActiveWorldNames(),
 				DescribeStreams().Item1,
 				DescribeStreams().Item2);
 		}
 
-		private System.ValueTuple<string, bool> DescribeStreams()
+		private (string, bool) DescribeStreams()
 		{
-			return _buffer?.DescribeActiveStreams() ?? new System.ValueTuple<string, bool>(null, false);
+			return _uploader?.DescribeActiveStreams() ?? (null, false);
 		}
 
 		/// <summary>Будит повторную отправку отложенных пакетов.</summary>
-		public void RequestSync() => _buffer?.SignalSpool();
+		public void RequestSync() => _uploader?.SignalSpool();
 
 		/// <summary>Останавливает захват и закрывает выгрузку.</summary>
-		public async System.Threading.Tasks.Task StopAsync()
+		public async Task StopAsync()
 		{
 			if (!Running) return;
 			// Running is cleared first, so a repeated call returns at once.
@@ -175,7 +175,7 @@ namespace Companion
 					device.StopCapture();
 					device.Close();
 				}
-				catch (System.Exception)
+				catch (Exception)
 				{
 					// Устройство уже закрыто, просто забываем его
 				}
@@ -183,15 +183,15 @@ namespace Companion
 
 			_devices.Clear();
 
-			if (_buffer != null)
+			if (_uploader != null)
 			{
 				// The uploader is disposed only after every adapter has stopped capturing.
-				await _buffer.DisposeAsync();
-				_buffer = null;
+				await _uploader.DisposeAsync();
+				_uploader = null;
 			}
 		}
 
-		public async System.Threading.Tasks.ValueTask DisposeAsync()
+		public async ValueTask DisposeAsync()
 		{
 			await StopAsync();
 		}

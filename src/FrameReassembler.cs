@@ -49,8 +49,8 @@ namespace Companion
 
 		public FrameReassembler(Config config, IBufferSink sink)
 		{
-			this._config = config;
-			this._sink = sink;
+			_config = config;
+			_sink = sink;
 		}
 
 		/// <summary>Состояние одного потока: накопленные байты и счётчики.</summary>
@@ -77,14 +77,14 @@ namespace Companion
 			public byte[] buffer = new byte[65536];
 		}
 
-		public StreamState CreateStreamState(int p, string q)
+		public StreamState CreateStreamState(int streamId, string flow)
 		{
-			int r = q.IndexOf('>');
+			int arrow = flow.IndexOf('>');
 			return new StreamState
 			{
-				StreamId = p,
-				key = q,
-				host = r > 0 ? q.Substring(0, r) : q,
+				StreamId = streamId,
+				key = flow,
+				host = arrow > 0 ? flow.Substring(0, arrow) : flow,
 			};
 		}
 
@@ -92,30 +92,30 @@ namespace Companion
 		/// Дописывает данные в буфер потока и отдаёт все целые кадры.
 		/// Неполный кадр в конце ждёт следующих данных.
 		/// </summary>
-		public void Feed(StreamState s, ReadOnlySpan<byte> p, long q)
+		public void Feed(StreamState state, ReadOnlySpan<byte> data, long timestamp)
 		{
 			// The buffer grows only when the new data doesn't fit. If the total would pass
 			// MaxBufferSize, the buffered bytes are counted as skipped and only the new data is
 			// kept. The new size is the larger of double the old size and the size needed; for
 			// example filled 60000 plus 10000 new bytes in a 65536-byte buffer gives 131072.
-			if (s.filled + p.Length > s.buffer.Length)
+			if (state.filled + data.Length > state.buffer.Length)
 			{
-				if (s.filled + p.Length > MaxBufferSize)
+				if (state.filled + data.Length > MaxBufferSize)
 				{
-					s.bytesSkipped += s.filled;
-					bytesSkipped += s.filled;
-					s.filled = 0;
+					state.bytesSkipped += state.filled;
+					bytesSkipped += state.filled;
+					state.filled = 0;
 				}
-				System.Array.Resize(ref s.buffer, System.Math.Max(s.buffer.Length * 2, s.filled + p.Length));
+				Array.Resize(ref state.buffer, Math.Max(state.buffer.Length * 2, state.filled + data.Length));
 			}
-			p.CopyTo(s.buffer.AsSpan(s.filled));
-			s.filled += p.Length;
+			data.CopyTo(state.buffer.AsSpan(state.filled));
+			state.filled += data.Length;
 
 			int i = 0;
 			// Four bytes is the smallest header: two length bytes, the marker and the type.
-			while (s.filled - i >= 4)
+			while (state.filled - i >= 4)
 			{
-				Span<byte> frame = s.buffer.AsSpan(i, s.filled - i);
+				Span<byte> frame = state.buffer.AsSpan(i, state.filled - i);
 				ushort len = BinaryPrimitives.ReadUInt16LittleEndian(frame);
 				// Without the marker, or with a length too short to cover the marker and type,
 				// this is not a frame start, so the scan moves on one byte to find the next frame.
@@ -123,7 +123,7 @@ namespace Companion
 				{
 					// Не заголовок кадра: сдвигаемся на один байт.
 					i++;
-					s.bytesSkipped++;
+					state.bytesSkipped++;
 					bytesSkipped++;
 				}
 				else
@@ -134,8 +134,8 @@ namespace Companion
 						break;
 					byte type = frame[3];
 					Span<byte> body = frame.Slice(4, len - 2);
-					this.HandleFrame(s, type, body, q);
-					s.framesParsed++;
+					HandleFrame(state, type, body, timestamp);
+					state.framesParsed++;
 					framesParsed++;
 					// The next frame starts after the two length bytes plus len bytes, so a len of
 					// 10 moves i forward by 12.
@@ -147,61 +147,61 @@ namespace Companion
 			{
 				// Moves the unconsumed tail to the front, so that filled again counts from index
 				// zero.
-				System.Buffer.BlockCopy(s.buffer, i, s.buffer, 0, s.filled - i);
-				s.filled -= i;
+				Buffer.BlockCopy(state.buffer, i, state.buffer, 0, state.filled - i);
+				state.filled -= i;
 			}
 		}
 
-		private void HandleFrame(StreamState s, byte p, ReadOnlySpan<byte> q, long r)
+		private void HandleFrame(StreamState state, byte type, ReadOnlySpan<byte> body, long timestamp)
 		{
-			switch (p)
+			switch (type)
 			{
 			// Type 1 skips the first two body bytes, reads the opcode from bytes 2-3 and takes the
 			// payload from byte 4.
 			case 0x01:
-				if (q.Length >= 4)
+				if (body.Length >= 4)
 				{
-					Emit(s, "DD01", BinaryPrimitives.ReadUInt16LittleEndian(q.Slice(2)), null, q.Slice(4), r);
+					Emit(state, "DD01", BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(2)), null, body.Slice(4), timestamp);
 					return;
 				}
 				break;
 			case 0x02:
-				if (q.Length >= 2)
+				if (body.Length >= 2)
 				{
-					Emit(s, "DD02", BinaryPrimitives.ReadUInt16LittleEndian(q), null, q.Slice(2), r);
+					Emit(state, "DD02", BinaryPrimitives.ReadUInt16LittleEndian(body), null, body.Slice(2), timestamp);
 					return;
 				}
 				break;
 			case 0x04:
 				// Сжатое тело после двухбайтного параметра.
-				if (q.Length > 2)
+				if (body.Length > 2)
 				{
 					// This value goes on as Parameter, not as the opcode, so the block list never
 					// applies to it.
-					ushort j = BinaryPrimitives.ReadUInt16LittleEndian(q);
+					ushort parameter = BinaryPrimitives.ReadUInt16LittleEndian(body);
 					byte[] raw;
 					// A body that fails to inflate is counted and dropped without reaching Emit.
-					try { raw = Inflate(q.Slice(2)); }
-					catch (System.Exception) { decompressFailures++; return; }
-					Emit(s, "DD04", null, (int)j, raw, r);
+					try { raw = Inflate(body.Slice(2)); }
+					catch (Exception) { decompressFailures++; return; }
+					Emit(state, "DD04", null, parameter, raw, timestamp);
 					return;
 				}
 				break;
 			case 0x05:
 			{
 				// Замаскированное тело, первый байт — контрольная сумма остатка.
-				if (q.Length >= 4)
+				if (body.Length >= 4)
 				{
-					var work = Decode(q);
+					var work = Decode(body);
 					if (work[0] != Checksum(work.AsSpan(1)))
 					{
-						s.signatureFailures++;
+						state.signatureFailures++;
 						signatureFailures++;
 						return;
 					}
 					// The opcode comes from bytes 2-3 of the unmasked body, and the payload starts
 					// at byte 4.
-					Emit(s, "DD05", BinaryPrimitives.ReadUInt16LittleEndian(work.AsSpan(2)), null, work.AsSpan(4), r);
+					Emit(state, "DD05", BinaryPrimitives.ReadUInt16LittleEndian(work.AsSpan(2)), null, work.AsSpan(4), timestamp);
 					return;
 				}
 				break;
@@ -209,14 +209,14 @@ namespace Companion
 			}
 			// Unknown types, and known types too short for their layout, go on whole with no
 			// opcode; IsAllowed drops them when an allow list is set.
-			Emit(s, $"DD{p:X2}", null, null, q, r);
+			Emit(state, $"DD{type:X2}", null, null, body, timestamp);
 		}
 
-		private void Emit(StreamState p, string q, ushort? r, int? s, ReadOnlySpan<byte> payload, long t)
+		private void Emit(StreamState state, string kind, ushort? opcode, int? parameter, ReadOnlySpan<byte> payload, long timestamp)
 		{
 			// Frames shorter than MinPayload are counted as filtered, the same as rejected
 			// opcodes.
-			if (payload.Length < _config.MinPayload || !IsAllowed(q, r))
+			if (payload.Length < _config.MinPayload || !IsAllowed(kind, opcode))
 			{
 				framesFiltered++;
 				return;
@@ -224,76 +224,76 @@ namespace Companion
 			framesEmitted++;
 			// The payload is copied because the span points into the stream buffer, which Feed
 			// shifts and reuses.
-			_sink.Write(new CapturedFrame(t, p.StreamId, q, r, s, payload.ToArray(), p.host, WorldRegistry.GetKnownWorldId(StripPort(p.host))));
+			_sink.Write(new CapturedFrame(timestamp, state.StreamId, kind, opcode, parameter, payload.ToArray(), state.host, WorldRegistry.GetKnownWorldId(StripPort(state.host))));
 		}
 
-		public static string StripPort(string p)
+		public static string StripPort(string host)
 		{
-			int q = p.LastIndexOf(':');
-			if (q <= 0)
-				return p;
-			return p.Substring(0, q);
+			int colon = host.LastIndexOf(':');
+			if (colon <= 0)
+				return host;
+			return host.Substring(0, colon);
 		}
 
 		/// <summary>
 		/// Заблокированные коды отсекаются всегда. Если задан список разрешённых,
 		/// кадр без кода проходит только как <c>DD04</c>.
 		/// </summary>
-		private bool IsAllowed(string p, ushort? q)
+		private bool IsAllowed(string kind, ushort? opcode)
 		{
 			// The block list is checked first, so a blocked opcode is rejected even when it is
 			// also in the allow list.
-			if (q.HasValue && _config.BlockedOpcodeSet.Contains(q.Value))
+			if (opcode.HasValue && _config.BlockedOpcodeSet.Contains(opcode.Value))
 				return false;
-			System.Collections.Generic.ISet<ushort> allow = _config.AllowedOpcodes;
+			ISet<ushort> allow = _config.AllowedOpcodes;
 			if (allow is null)
 				return true;
-			if (!q.HasValue)
-				return p == "DD04";
-			return allow.Contains(q.Value);
+			if (!opcode.HasValue)
+				return kind == "DD04";
+			return allow.Contains(opcode.Value);
 		}
 
 		/// <summary>
 		/// Advances the key state and takes one key byte from it; a zero result is replaced, so no
 		/// body byte is ever XORed with zero.
 		/// </summary>
-		private static byte NextKeyByte(ref uint p)
+		private static byte NextKeyByte(ref uint key)
 		{
-			p += 3132373u;
-			byte q = (byte)(p >> 16 & 247u);
-			return q != 0 ? q : (byte)254;
+			key += 3132373u;
+			byte value = (byte)(key >> 16 & 247u);
+			return value != 0 ? value : (byte)254;
 		}
 
 		/// <summary>Снимает маску с тела кадра.</summary>
-		public static byte[] Decode(ReadOnlySpan<byte> p)
+		public static byte[] Decode(ReadOnlySpan<byte> body)
 		{
-			var w = new byte[p.Length];
+			var plain = new byte[body.Length];
 			// The key is seeded from the body length only, so equal-length bodies start from the
 			// same key state.
-			uint k = (uint)(p.Length ^ 0x1F2175A0);
-			int _word = 4 * (p.Length / 4);
+			uint key = (uint)(body.Length ^ 0x1F2175A0);
+			int wholeWords = 4 * (body.Length / 4);
 			// Bytes in whole four-byte words are unmasked from the last byte back to the first,
 			// then the leftover tail bytes go forward. For a length of 6 the order is 3, 2, 1, 0,
 			// then 4, 5, with one key byte for each.
-			for (int i = _word - 1; i >= 0; i--) w[i] = (byte)(p[i] ^ NextKeyByte(ref k));
-			for (int i = _word; i < p.Length; i++) w[i] = (byte)(p[i] ^ NextKeyByte(ref k));
-			return w;
+			for (int i = wholeWords - 1; i >= 0; i--) plain[i] = (byte)(body[i] ^ NextKeyByte(ref key));
+			for (int i = wholeWords; i < body.Length; i++) plain[i] = (byte)(body[i] ^ NextKeyByte(ref key));
+			return plain;
 		}
 
-		public static byte Checksum(ReadOnlySpan<byte> p)
+		public static byte Checksum(ReadOnlySpan<byte> data)
 		{
-			uint q = 0;
+			uint hash = 0;
 			// The hash multiplies by 19 and adds each byte, and overflow of the uint wraps. For
 			// example bytes {1, 2} give 1 and then 1*19+2 = 21, and the result is its low byte.
-			foreach (var b in p) q = q * 19 + b;
-			return (byte)q;
+			foreach (var b in data) hash = hash * 19 + b;
+			return (byte)hash;
 		}
 
-		private static byte[] Inflate(ReadOnlySpan<byte> p)
+		private static byte[] Inflate(ReadOnlySpan<byte> body)
 		{
 			// DeflateStream reads raw deflate data, so the body is expected to have no zlib or
 			// gzip header.
-			using var source = new MemoryStream(p.ToArray());
+			using var source = new MemoryStream(body.ToArray());
 			using var stream = new DeflateStream(source, CompressionMode.Decompress);
 			using var copy = new MemoryStream();
 			stream.CopyTo(copy);

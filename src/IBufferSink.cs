@@ -5,5 +5,5 @@ namespace Companion;
 /// </summary>
 public interface IBufferSink
 {
-    void Write(CapturedFrame telemetryEvent);
+    void Write(CapturedFrame frame);
 }

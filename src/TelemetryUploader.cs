@@ -50,13 +50,13 @@ namespace Companion
 			string line = JsonSerializer.Serialize(new CompactRecord
 			{
 				Timestamp = frame.Timestamp,
-				Slot = frame.StreamId,
-				Key = frame.Kind,
-				Offset = frame.Opcode,
-				Number = frame.Parameter,
-				Detail = Convert.ToBase64String(frame.Payload),
-				Actor = frame.Host,
-				Weight = frame.FlowId,
+				StreamId = frame.StreamId,
+				Kind = frame.Kind,
+				Opcode = frame.Opcode,
+				Parameter = frame.Parameter,
+				Payload = Convert.ToBase64String(frame.Payload),
+				Host = frame.Host,
+				WorldId = frame.WorldId,
 			});
 			bool full;
 			lock (_gate)
@@ -64,7 +64,7 @@ namespace Companion
 				_batch.Append(line).Append('\n');
 				Pending++;
 				_newest = frame;
-				if (frame.FlowId is int world) _activeWorlds[world] = DateTime.UtcNow;
+				if (frame.WorldId is int world) _activeWorlds[world] = DateTime.UtcNow;
 				full = _batch.Length > _config.MaxBatchBytes;
 			}
 			if (full) _ = Task.Run(FlushAsync);
@@ -257,7 +257,7 @@ namespace Companion
 			CapturedFrame? newest;
 			lock (_gate) newest = _newest;
 			if (newest == null) return (null, false);
-			string? world = newest.FlowId is int id ? _config.GetWorldName(id) : null;
+			string? world = newest.WorldId is int id ? _config.GetWorldName(id) : null;
 			return (world ?? newest.Host, world == null);
 		}
 	}
