@@ -21,7 +21,7 @@ namespace Companion
 		private const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
 		private const string RunValueName = "PrivirexGG";
 
-		private const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{A0509A75-AF6C-4BAA-914C-EFC548A1501C}_is1";
+		private const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + AppId + "_is1";
 
 		/// <summary>
 		/// Matches the flag that the autostart entry adds to the command line.
@@ -66,9 +66,9 @@ namespace Companion
 					else
 						key.DeleteValue(RunValueName, throwOnMissingValue: false);
 				}
-				catch (Exception p)
+				catch (Exception ex)
 				{
-					Program.LogException(p);
+					Program.LogException(ex);
 				}
 			}
 		}
@@ -98,9 +98,9 @@ namespace Companion
 				if (key.GetValue("DisplayVersion") as string != current)
 					key.SetValue("DisplayVersion", current);
 			}
-			catch (Exception p)
+			catch (Exception ex)
 			{
-				Program.LogException(p);
+				Program.LogException(ex);
 			}
 		}
 
@@ -124,9 +124,9 @@ namespace Companion
 			{
 				// Отменил — значит, не хочет. Навязывать не станем, в другой раз.
 			}
-			catch (Exception p)
+			catch (Exception ex)
 			{
-				Program.LogException(p);
+				Program.LogException(ex);
 				MessageBox.Show(
 					"Не получилось скачать Npcap. Компаньон предложит поставить его ещё раз при первом запуске.",
 					"Компаньон Privirex", MessageBoxButtons.OK, MessageBoxIcon.Warning);

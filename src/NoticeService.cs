@@ -167,9 +167,9 @@ public sealed class NoticeService
             if (body is null) return;
             using var doc = JsonDocument.Parse(body);
             // Часы сервера: уведомления не верят своему «сейчас».
-            if (doc.RootElement.TryGetProperty("now", out var n0)
-                && n0.TryGetInt64(out var n1))
-                _offset = DateTimeOffset.FromUnixTimeSeconds(n1) - DateTimeOffset.UtcNow;
+            if (doc.RootElement.TryGetProperty("now", out var serverNow)
+                && serverNow.TryGetInt64(out var serverSeconds))
+                _offset = DateTimeOffset.FromUnixTimeSeconds(serverSeconds) - DateTimeOffset.UtcNow;
             var list = new List<Notice>();
             if (doc.RootElement.TryGetProperty("notices", out var arr)
                 && arr.ValueKind == JsonValueKind.Array)
@@ -189,8 +189,8 @@ public sealed class NoticeService
                                 Str(o, "name") ?? title,
                                 Str(o, "kicker") ?? "Напоминание",
                                 Str(o, "kind") ?? "event",
-                                o.TryGetProperty("start", out var s) && s.TryGetInt64(out var ss)
-                                    ? DateTimeOffset.FromUnixTimeSeconds(ss)
+                                o.TryGetProperty("start", out var start) && start.TryGetInt64(out var startSeconds)
+                                    ? DateTimeOffset.FromUnixTimeSeconds(startSeconds)
                                     : null
                             )
                         );

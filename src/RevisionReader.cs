@@ -4,10 +4,9 @@ using System.Text.RegularExpressions;
 
 namespace Companion;
 
-public static partial class RevisionReader
+public static class RevisionReader
 {
     private static readonly Regex RevPattern = new(@"Revision:\s*(\d+)");
-    private static System.Text.RegularExpressions.Regex RevRegex() => RevPattern;
 
     /// <summary>
     /// Returns the revision from the newest client log in the first existing folder that has one,
@@ -41,10 +40,10 @@ public static partial class RevisionReader
                 using var fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using var sr = new StreamReader(fs);
                 // Scan the top of the log only.
-                for (int p = 0; p < 40 && !sr.EndOfStream; p++)
+                for (int i = 0; i < 40 && !sr.EndOfStream; i++)
                 {
                     var line = sr.ReadLine() ?? "";
-                    var m = RevRegex().Match(line);
+                    var m = RevPattern.Match(line);
                     // The pattern only admits digits, but a number too large for int makes
                     // int.Parse throw, and only IOException is caught.
                     if (m.Success)

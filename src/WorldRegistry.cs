@@ -13,21 +13,19 @@ namespace Companion;
 ///   - later in log  "Show current world Id[&lt;id&gt;]"                 (the IP's world)
 /// A small JSON cache keeps what has been learned.
 /// </summary>
-public static partial class WorldRegistry
-{                             // ip -> world
-    private static readonly ConcurrentDictionary<string, int> _known = new();
+public static class WorldRegistry
+{
+    private static readonly ConcurrentDictionary<string, int> _known = new(); // ip -> world
     private static long _lastScanTick;
 
     private static readonly Regex ConnReqPattern = new(@"connection requested to:\s*(\d+\.\d+\.\d+\.\d+):\d+");
-    private static Regex ConnReq() => ConnReqPattern;
 
     private static readonly Regex WorldIdPattern = new(@"Show current world Id\[(\d+)\]");
-    private static Regex WorldId() => WorldIdPattern;
 
     static string StorePath => Path.Combine(Privirex.Config.Dir, "worlds.json");
 
     public static int? GetKnownWorldId(string ip) =>
-        _known.TryGetValue(ip, out var w) ? w : (int?)null;
+        _known.TryGetValue(ip, out var w) ? w : null;
 
     public static IReadOnlyDictionary<string, int> Known => _known;
 
@@ -132,7 +130,7 @@ public static partial class WorldRegistry
 
     static void ParseLine(LogFileState st, string line)
     {
-        var m = ConnReq().Match(line);
+        var m = ConnReqPattern.Match(line);
         if (m.Success)
         {
             // A new connect line replaces any earlier IP that never got a world line, so each
@@ -143,7 +141,7 @@ public static partial class WorldRegistry
         if (st.PendingWorld == null)
             return;
 
-        var w = WorldId().Match(line);
+        var w = WorldIdPattern.Match(line);
         if (!w.Success || !int.TryParse(w.Groups[1].Value, out int world))
             return;
 
@@ -160,7 +158,7 @@ public static partial class WorldRegistry
         }
     }
 
-    static System.Collections.Generic.IEnumerable<string> EnumerateLogDirs()
+    static IEnumerable<string> EnumerateLogDirs()
     {
         // the client may have My Documents under OneDrive, or plain Documents
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
