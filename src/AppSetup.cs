@@ -62,7 +62,7 @@ namespace Companion
 					// The path is quoted so that spaces in it survive; when disabling, a missing
 					// value is not an error.
 					if (value)
-						key.SetValue(RunValueName, $"\"{Exe}\" --tray");
+						key.SetValue(RunValueName, $"\"{Exe}\" {TrayArgument}");
 					else
 						key.DeleteValue(RunValueName, throwOnMissingValue: false);
 				}

@@ -74,7 +74,7 @@ public static class NpcapSetup
     public static async Task<string> DownloadInstallerAsync(HttpClient client, IProgress<int>? progress = null, CancellationToken ct = default)
     {
         string version = await GetLatestVersionAsync(client, ct);
-        string url = "https://npcap.com/dist/npcap-" + version + ".exe";
+        string url = DistUrl + "npcap-" + version + ".exe";
         string path = Path.Combine(Path.GetTempPath(), "npcap-" + version + ".exe");
         await SyncTransport.DownloadToFileAsync(client, url, path, progress, ct);
         // Checked only after both streams are closed, so the whole file is verified; it is deleted
