@@ -111,8 +111,7 @@ namespace Companion
 
 			try
 			{
-				using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
-				http.DefaultRequestHeaders.UserAgent.ParseAdd($"Privirex/{Bootstrapper.Current.ToString(3)}");
+				using var http = SyncTransport.CreateClient(TimeSpan.FromMinutes(5));
 
 				// Blocking waits keep the method synchronous; the downloaded installer is deleted
 				// after it runs, and a failed delete is ignored.
